@@ -44,8 +44,8 @@ namespace OngenBunriWin.Tests
             return path;
         }
 
-        // The samples of a WAV, interleaved, without the first and last 4096 frames.
-        private static float[] ReadWav(string path, int length = 44100)
+        // The samples of a WAV, interleaved, over the one second that WriteWav writes, without its first and last 4096 frames.
+        private static float[] ReadWav(string path)
         {
             var samples = new List<float>();
             using (var reader = new WaveFileReader(path))
@@ -53,14 +53,14 @@ namespace OngenBunriWin.Tests
                 float[] frame;
                 while ((frame = reader.ReadNextSampleFrame()) != null) samples.AddRange(frame);
             }
-            return samples.Skip(2 * 4096).Take(2 * (length - 2 * 4096)).ToArray();
+            return samples.Skip(2 * 4096).Take(2 * (44100 - 2 * 4096)).ToArray();
         }
 
         private static double Rms(float[] samples) => Math.Sqrt(samples.Average(s => (double)s * s));
 
-        private Separator PreparedSeparator(int stems = 2)
+        private Separator PreparedSeparator()
         {
-            var separator = new Separator(stems, Checkpoint(stems));
+            var separator = new Separator(2, Checkpoint(2));
             separator.Reporter = reports.Add;
             separator.SeparationReporter = reports.Add;
             separator.SeparationDetailReporter = reports.Add;
