@@ -4,7 +4,7 @@ using System.IO;
 using NumSharp;
 using Tensorflow;
 using Complex = NAudio.Dsp.Complex;
-using SpfTensorflow = Tensorflow.Binding;
+using static Tensorflow.Binding;
 
 namespace OngenBunriWin
 {
@@ -148,17 +148,17 @@ namespace OngenBunriWin
 
         public Dictionary<string, NDArray> ExtractWeights(string ckptDir)
         {
-            using (var g = SpfTensorflow.tf.Graph().as_default())
+            using (var g = tf.Graph().as_default())
             {
-                using (var s = SpfTensorflow.tf.Session(g))
+                using (var s = tf.Session(g))
                 {
-                    var saver = SpfTensorflow.tf.train.import_meta_graph(Path.Combine(ckptDir, "model.meta"));
-                    var checkpoint = SpfTensorflow.tf.train.latest_checkpoint(ckptDir);
+                    var saver = tf.train.import_meta_graph(Path.Combine(ckptDir, "model.meta"));
+                    var checkpoint = tf.train.latest_checkpoint(ckptDir);
                     saver.restore(s, checkpoint);
 
                     var weights = new Dictionary<string, NDArray>();
 
-                    var variables = SpfTensorflow.tf.global_variables();
+                    var variables = tf.global_variables();
                     var tensors = new List<Tensor>();
                     foreach (var v in variables)
                     {
@@ -180,11 +180,11 @@ namespace OngenBunriWin
 
         private void PrepareGraph(string infCkptDir)
         {
-            graph = SpfTensorflow.tf.Graph().as_default();
-            sess = SpfTensorflow.tf.Session(graph);
+            graph = tf.Graph().as_default();
+            sess = tf.Session(graph);
 
-            var infSaver = SpfTensorflow.tf.train.import_meta_graph(Path.Combine(infCkptDir, "model.meta"));
-            var infCheckpoint = SpfTensorflow.tf.train.latest_checkpoint(infCkptDir);
+            var infSaver = tf.train.import_meta_graph(Path.Combine(infCkptDir, "model.meta"));
+            var infCheckpoint = tf.train.latest_checkpoint(infCkptDir);
             infSaver.restore(sess, infCheckpoint);
         }
 
@@ -199,7 +199,7 @@ namespace OngenBunriWin
                 try
                 {
                     var vTensor = graph.get_tensor_by_name(name);
-                    var vWeight = SpfTensorflow.tf.convert_to_tensor(weights[name]);
+                    var vWeight = tf.convert_to_tensor(weights[name]);
                     var op = gen_resource_variable_ops.assign_variable_op(vTensor, vWeight);
                     ops.Add(op);
                 }
