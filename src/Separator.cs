@@ -287,7 +287,7 @@ namespace OngenBunriWin
         {
             var musicFileName = Path.GetFileName(musicPath);
             SeparationReporter("処理中: " + musicFileName);
-            var testMusicName = Path.GetFileNameWithoutExtension(musicPath);
+            var musicName = Path.GetFileNameWithoutExtension(musicPath);
 
             var outSubDir = Path.Combine(outDir, Path.GetFileNameWithoutExtension(musicPath));
             try
@@ -409,10 +409,10 @@ namespace OngenBunriWin
 
             for (var stem = 0; stem < NumOfStems; stem++)
             {
-                var numerator = new float[patchNum * PATCH_LENGTH * patchFreq * 2];
-                for (var i = 0; i < numerator.Length; i++)
+                var mask = new float[patchNum * PATCH_LENGTH * patchFreq * 2];
+                for (var i = 0; i < mask.Length; i++)
                 {
-                    numerator[i] = (outputPatches[stem][i] * outputPatches[stem][i] + 1e-10f / NumOfStems) / denominator[i];
+                    mask[i] = (outputPatches[stem][i] * outputPatches[stem][i] + 1e-10f / NumOfStems) / denominator[i];
                 }
                 outputPatches[stem] = null; // 参照をGCに委ねる
                 GC.Collect(); // メモリ圧迫のためGC
@@ -430,8 +430,8 @@ namespace OngenBunriWin
 
                     SeparationDetailReporter($"stem {StemNames[NumOfStems][stem]} {str_channel}のスペクトログラムを計算しています。");
 
-                    var stftNoise = channel == 0 ? waveStftL : waveStftR;
-                    var maskedStftNoise = new Complex[nSpec, audioSignalLen];
+                    var channelStft = channel == 0 ? waveStftL : waveStftR;
+                    var maskedStft = new Complex[nSpec, audioSignalLen];
 
                     for (var t = 0; t < audioSignalLen; t++)
                     {
@@ -439,11 +439,11 @@ namespace OngenBunriWin
                         for (var f = 0; f < patchFreq; f++)
                         {
                             // stemのマスク値
-                            float outputFT = (float)numerator[signalPos + f * 2 + channel];
-                            maskedStftNoise[f, t] = new Complex
+                            float outputFT = (float)mask[signalPos + f * 2 + channel];
+                            maskedStft[f, t] = new Complex
                             {
-                                X = stftNoise[f, t].X * outputFT,
-                                Y = stftNoise[f, t].Y * outputFT
+                                X = channelStft[f, t].X * outputFT,
+                                Y = channelStft[f, t].Y * outputFT
                             };
                         }
                     }
@@ -451,13 +451,13 @@ namespace OngenBunriWin
                     if (terminate) return false;
 
                     SeparationDetailReporter($"stem {StemNames[NumOfStems][stem]} {str_channel}をISTFT。");
-                    wavOut[channel] = fftProcessor.Istft(maskedStftNoise);
+                    wavOut[channel] = fftProcessor.Istft(maskedStft);
                 }
 
                 if (terminate) return false;
 
                 SeparationDetailReporter($"stem {StemNames[NumOfStems][stem]}をWAVへ出力しています。");
-                var outWavName = Path.Combine(outSubDir, testMusicName + "_" + StemNames[NumOfStems][stem] + ".wav");
+                var outWavName = Path.Combine(outSubDir, musicName + "_" + StemNames[NumOfStems][stem] + ".wav");
                 SaveWav(wavOut[0], wavOut[1], outWavName);
 
                 GC.Collect();
