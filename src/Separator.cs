@@ -351,8 +351,8 @@ namespace OngenBunriWin
                     var dataPos = t * patchFreq * 2;
                     for (var f = 0; f < patchFreq; f++)
                     {
-                        data[dataPos + f * 2] = Magnitude(waveStftL[f, signalPos]) * 16.0f * 256;
-                        data[dataPos + f * 2 + 1] = Magnitude(waveStftR[f, signalPos]) * 16.0f * 256;
+                        data[dataPos + f * 2] = Magnitude(waveStftL[f, signalPos]) * N_FFT;
+                        data[dataPos + f * 2 + 1] = Magnitude(waveStftR[f, signalPos]) * N_FFT;
                     }
                 }
 
@@ -369,12 +369,9 @@ namespace OngenBunriWin
                     outputTensors.Add(defGraph.OperationByName(op).outputs[0]);
                 }
 
-                NDArray[] result;
-                {
-                    result = sess.run(
-                      outputTensors.ToArray(),
-                      new FeedItem(inputTensor, x));
-                }
+                var result = sess.run(
+                  outputTensors.ToArray(),
+                  new FeedItem(inputTensor, x));
 
                 if (terminate) return false;
 
@@ -439,7 +436,7 @@ namespace OngenBunriWin
                         for (var f = 0; f < patchFreq; f++)
                         {
                             // stemのマスク値
-                            float outputFT = (float)mask[signalPos + f * 2 + channel];
+                            float outputFT = mask[signalPos + f * 2 + channel];
                             maskedStft[f, t] = new Complex
                             {
                                 X = channelStft[f, t].X * outputFT,
