@@ -289,7 +289,7 @@ namespace OngenBunriWin
             SeparationReporter("処理中: " + musicFileName);
             var musicName = Path.GetFileNameWithoutExtension(musicPath);
 
-            var outSubDir = Path.Combine(outDir, Path.GetFileNameWithoutExtension(musicPath));
+            var outSubDir = Path.Combine(outDir, musicName);
             try
             {
                 Directory.CreateDirectory(outSubDir);
